@@ -1,0 +1,24 @@
+using System.Windows;
+using WindowsDock.Services;
+
+namespace WindowsDock;
+
+internal partial class SpotlightWindow
+{
+    /// <summary>
+    /// Centering runs on Loaded because ActualWidth/ActualHeight are still zero before the first
+    /// layout pass.
+    /// </summary>
+    private void Window_Loaded(object sender, RoutedEventArgs e) => CenterOnScreen();
+
+    private void CenterOnScreen()
+    {
+        UpdateLayout();
+        double w = ActualWidth > 0 ? ActualWidth : Width;
+        double h = ActualHeight > 0 ? ActualHeight : Height;
+        double wa = SystemParameters.PrimaryScreenWidth;
+        double hs = SystemParameters.PrimaryScreenHeight;
+        Left = (wa - w) / 2.0;
+        Top = hs * 0.22;
+    }
+}
