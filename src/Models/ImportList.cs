@@ -57,3 +57,35 @@ public sealed class SpotlightResultRow
     /// </summary>
     public required Action Launch { get; init; }
 }
+
+public enum SpotlightIndexedKind
+{
+    App,
+    File,
+    Folder
+}
+
+public enum SpotlightResultKind
+{
+    App,
+    File,
+    Folder,
+    Google,
+    Calculator,
+    WebSearch,
+    Url
+}
+
+public enum DockSection
+{
+    Tool,
+    Pinned,
+    Recent,
+    Running
+}
+
+public enum DockToolKind
+{
+    None,
+    Spotlight
+}
