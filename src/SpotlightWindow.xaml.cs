@@ -173,7 +173,7 @@ internal partial class SpotlightWindow : Window
         }
 
         // Only these kinds close the window; other kinds keep it open after launching.
-        if (row.Kind is SpotlightResultKind.App or SpotlightResultKind.File or SpotlightResultKind.WebSearch or SpotlightResultKind.Url)
+        if (row.Kind is SpotlightResultKind.App or SpotlightResultKind.File or SpotlightResultKind.Google or SpotlightResultKind.WebSearch or SpotlightResultKind.Url)
             Hide();
     }
 }
