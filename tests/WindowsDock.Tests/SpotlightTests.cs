@@ -10,6 +10,8 @@ public class SpotlightTests
     private static ImmutableArray<SpotlightIndexEntry> BuildCatalog()
     {
         var catalog = new SpotlightCatalogService();
+        Assert.False(catalog.IsReady);
+        Assert.Empty(catalog.Snapshot());
         catalog.StartBuildInBackground();
         Assert.True(SpinWait.SpinUntil(() => catalog.IsReady, TimeSpan.FromSeconds(30)));
         return catalog.Snapshot();
@@ -148,15 +150,9 @@ public class SpotlightTests
     {
         using var home = new TempHome();
         var shortcut = home.File("Desktop/Editor.lnk");
-        var catalog = new SpotlightCatalogService();
-        Assert.False(catalog.IsReady);
-        Assert.Empty(catalog.Snapshot());
-
-        catalog.StartBuildInBackground();
-        Assert.True(SpinWait.SpinUntil(() => catalog.IsReady, TimeSpan.FromSeconds(30)));
 
         Assert.Equal(
             new[] { (SpotlightIndexedKind.App, "Editor", shortcut), (SpotlightIndexedKind.File, "Editor.lnk", shortcut) },
-            catalog.Snapshot().Select(e => (e.Kind, e.Title, e.FullPath)));
+            BuildCatalog().Select(e => (e.Kind, e.Title, e.FullPath)));
     }
 }
