@@ -88,8 +88,9 @@ internal static class WindowEnumerationService
         if (!NativeMethods.IsWindowVisible(hwnd))
             return false;
 
+        // GetParent answers the owner for owned popups; those are judged by the owner check below.
         var parent = NativeMethods.GetParent(hwnd);
-        if (parent != IntPtr.Zero)
+        if (parent != IntPtr.Zero && parent != NativeMethods.GetWindow(hwnd, NativeMethods.GW_OWNER))
             return false;
 
         /* Na pulpicie Win10+ widać często cloaked (nie na aktualnym desktopie wirtualnym). */
