@@ -170,6 +170,7 @@ internal partial class SpotlightWindow : Window
         }
         catch
         {
+            return;
         }
 
         // Only these kinds close the window; other kinds keep it open after launching.

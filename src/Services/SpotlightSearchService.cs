@@ -144,32 +144,26 @@ internal static class SpotlightSearchService
         };
     }
 
+    /// <summary>Failures go up to the Spotlight window, which stays open on them.</summary>
     private static void LaunchEntry(SpotlightIndexEntry e)
     {
-        try
+        switch (e.Kind)
         {
-            switch (e.Kind)
-            {
-                case SpotlightIndexedKind.App:
-                    Process.Start(new ProcessStartInfo(e.FullPath) { UseShellExecute = true });
-                    break;
-                case SpotlightIndexedKind.File:
-                    Process.Start(new ProcessStartInfo(e.FullPath) { UseShellExecute = true });
-                    break;
-                case SpotlightIndexedKind.Folder:
-                    // Folders go to explorer.exe as a plain argument; the path is not quoted here.
-                    Process.Start(new ProcessStartInfo
-                    {
-                        FileName = "explorer.exe",
-                        Arguments = e.FullPath,
-                        UseShellExecute = true
-                    });
-                    break;
-            }
-        }
-        catch
-        {
-            /* ignore */
+            case SpotlightIndexedKind.App:
+                Process.Start(new ProcessStartInfo(e.FullPath) { UseShellExecute = true });
+                break;
+            case SpotlightIndexedKind.File:
+                Process.Start(new ProcessStartInfo(e.FullPath) { UseShellExecute = true });
+                break;
+            case SpotlightIndexedKind.Folder:
+                // Folders go to explorer.exe as a plain argument; the path is not quoted here.
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = "explorer.exe",
+                    Arguments = e.FullPath,
+                    UseShellExecute = true
+                });
+                break;
         }
     }
 

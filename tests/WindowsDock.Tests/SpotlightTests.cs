@@ -91,6 +91,17 @@ public class SpotlightTests
     }
 
     [Fact]
+    public void A_catalog_row_whose_target_is_gone_passes_the_launch_failure_to_the_window()
+    {
+        var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Gone.lnk");
+        var catalog = new[] { new SpotlightIndexEntry { Kind = SpotlightIndexedKind.App, Title = "Gone", FullPath = missing } };
+
+        var row = SpotlightSearchService.Search("Gone", catalog)[1];
+
+        Assert.ThrowsAny<Exception>(row.Launch);
+    }
+
+    [Fact]
     public void Search_with_an_empty_query_gives_no_rows()
     {
         var catalog = new[] { new SpotlightIndexEntry { Kind = SpotlightIndexedKind.App, Title = "App", FullPath = "/app" } };
