@@ -156,11 +156,11 @@ internal static class SpotlightSearchService
                 Process.Start(new ProcessStartInfo(e.FullPath) { UseShellExecute = true });
                 break;
             case SpotlightIndexedKind.Folder:
-                // Folders go to explorer.exe as a plain argument; the path is not quoted here.
+                // Folders go to explorer.exe as one quoted argument, so spaces and commas stay in the path.
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = "explorer.exe",
-                    Arguments = e.FullPath,
+                    Arguments = "\"" + e.FullPath + "\"",
                     UseShellExecute = true
                 });
                 break;
