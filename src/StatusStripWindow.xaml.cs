@@ -106,7 +106,7 @@ public partial class StatusStripWindow : Window
             // The previous endpoint is disposed before replacement; on failure the field becomes
             // null and later calls try again.
             _audioDevice?.Dispose();
-            var enumerator = new MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             _audioDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
         }
         catch
