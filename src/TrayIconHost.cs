@@ -80,6 +80,7 @@ internal sealed class TrayIconHost : IDisposable
     {
         // Hidden first so that the icon leaves the notification area before it is released.
         _icon.Visible = false;
+        _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
     }
 }
