@@ -1,5 +1,4 @@
 using System.Windows;
-using WindowsDock.Services;
 
 namespace WindowsDock;
 
@@ -15,10 +14,9 @@ internal partial class SpotlightWindow
     {
         UpdateLayout();
         double w = ActualWidth > 0 ? ActualWidth : Width;
-        double h = ActualHeight > 0 ? ActualHeight : Height;
-        double wa = SystemParameters.PrimaryScreenWidth;
+        double ws = SystemParameters.PrimaryScreenWidth;
         double hs = SystemParameters.PrimaryScreenHeight;
-        Left = (wa - w) / 2.0;
+        Left = (ws - w) / 2.0;
         Top = hs * 0.22;
     }
 }
