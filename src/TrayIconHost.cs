@@ -1,9 +1,7 @@
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
-using WF = System.Windows.Forms;
 
 namespace WindowsDock;
 
@@ -19,7 +17,7 @@ internal sealed class TrayIconHost : IDisposable
     private readonly Action _exit;
     private readonly Func<bool> _getStartWithWindows;
     private readonly Action<bool> _setStartWithWindows;
-    private readonly WF.ToolStripMenuItem _autostartItem;
+    private readonly Forms.ToolStripMenuItem _autostartItem;
 
     public TrayIconHost(
         Action toggleDockMode,
