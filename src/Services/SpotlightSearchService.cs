@@ -17,17 +17,16 @@ internal static class SpotlightSearchService
     {
         if (string.IsNullOrWhiteSpace(query))
             return 0;
-        var t = title;
-        if (t.Length == 0)
+        if (title.Length == 0)
             return 0;
 
-        if (t.Equals(query, StringComparison.OrdinalIgnoreCase))
+        if (title.Equals(query, StringComparison.OrdinalIgnoreCase))
             return 1000;
 
-        if (t.StartsWith(query, StringComparison.OrdinalIgnoreCase))
+        if (title.StartsWith(query, StringComparison.OrdinalIgnoreCase))
             return 800;
 
-        int idx = t.IndexOf(query, StringComparison.OrdinalIgnoreCase);
+        int idx = title.IndexOf(query, StringComparison.OrdinalIgnoreCase);
         if (idx < 0)
             return 0;
 
@@ -35,7 +34,7 @@ internal static class SpotlightSearchService
         if (idx == 0)
             return 600;
 
-        var prev = t[idx - 1];
+        var prev = title[idx - 1];
         if (prev is ' ' or '-' or '_' or '(' or '[')
             return 600;
 
@@ -65,8 +64,7 @@ internal static class SpotlightSearchService
 
         if (q.Length > 0)
         {
-            var encoded = Uri.EscapeDataString(q);
-            var url = "https://www.google.com/search?q=" + encoded;
+            var url = "https://www.google.com/search?q=" + Uri.EscapeDataString(q);
             // Web search and calculator rows are pinned above catalog hits by their maximum scores
             // and are added even before the index is ready.
             rows.Add(new SpotlightResultRow
@@ -111,12 +109,12 @@ internal static class SpotlightSearchService
         // case-insensitively, giving a stable display for equal scores.
         ranked.Sort((a, b) =>
         {
-            var byScore = b.Score.CompareTo(a.Score);
-            if (byScore != 0)
-                return byScore;
-            byScore = KindTieRank(a.E.Kind).CompareTo(KindTieRank(b.E.Kind));
-            if (byScore != 0)
-                return byScore;
+            var order = b.Score.CompareTo(a.Score);
+            if (order != 0)
+                return order;
+            order = KindTieRank(a.E.Kind).CompareTo(KindTieRank(b.E.Kind));
+            if (order != 0)
+                return order;
             return string.Compare(a.E.Title, b.E.Title, StringComparison.OrdinalIgnoreCase);
         });
 
@@ -133,10 +131,9 @@ internal static class SpotlightSearchService
 
     private static SpotlightResultRow MakeRow(SpotlightIndexEntry e, int score)
     {
-        var rowKind = ToResultKind(e.Kind);
         return new SpotlightResultRow
         {
-            Kind = rowKind,
+            Kind = ToResultKind(e.Kind),
             Title = e.Title,
             Subtitle = e.FullPath,
             MatchScore = score,
