@@ -72,10 +72,10 @@ public partial class StatusStripWindow : Window
     {
         // The handle exists from SourceInitialized on; ApplyStatusZOrder does nothing while it is
         // still zero.
-        _hwnd = (System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource)?.Handle ?? nint.Zero;
+        _hwnd = (PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource)?.Handle ?? nint.Zero;
         try
         {
-            WindowsDock.Interop.DwmHelper.ApplyDockChrome(this);
+            DwmHelper.ApplyDockChrome(this);
         }
         catch
         {

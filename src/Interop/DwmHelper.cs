@@ -12,8 +12,7 @@ internal static class DwmHelper
         if (window.AllowsTransparency)
             return;
 
-        var wnd = new WindowInteropHelper(window);
-        var hwnd = wnd.Handle;
+        var hwnd = new WindowInteropHelper(window).Handle;
         // The handle is zero until the window has been shown or its source created, so this must
         // run after that point.
         if (hwnd == IntPtr.Zero)
