@@ -44,15 +44,15 @@ internal sealed class RecentAppsStore
             // Duplicates are removed by normalized path while the trimmed original text is kept.
             // The first occurrence wins, which is the newest one.
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var normalized = new List<string>();
+            var unique = new List<string>();
             foreach (var p in list)
             {
                 if (string.IsNullOrWhiteSpace(p)) continue;
                 var norm = ProcessPathHelper.NormalizePath(p);
                 if (set.Add(norm))
-                    normalized.Add(p.Trim());
+                    unique.Add(p.Trim());
             }
-            return normalized;
+            return unique;
         }
         catch
         {
